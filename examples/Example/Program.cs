@@ -19,10 +19,11 @@ using var sp = new ServiceCollection()
     .AddS7PlcOptions(plcs)
     .AddSingleton<S7PlcCtrlFactory>()
     .BuildServiceProvider();
+var factory = sp.GetRequiredService<S7PlcCtrlFactory>();
 
 foreach (var item in plcs.GetChildren())
 {
-    using var ctrl = sp.GetRequiredService<S7PlcCtrlFactory>().CreateS7PlcCtrl<ExamplePlc>(item.Key);
+    using var ctrl = factory.CreateS7PlcCtrl<ExamplePlc>(item.Key);
     try
     {
         await ctrl.EnsureConnectedAsync();

@@ -36,7 +36,7 @@ namespace CalbeTia.Snap7
                     {
                         accepted |= cr[i] == 0xC2 && cr[i + 3] == _tsap;
                     }
-                    if (n < 6 || cr[5] != 0xE0 || !accepted)
+                    if (!accepted || cr[5] != 0xE0)
                     {
                         socket.Close();
                         continue;
