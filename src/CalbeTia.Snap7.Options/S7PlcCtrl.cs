@@ -83,6 +83,7 @@ namespace CalbeTia.Snap7.Options
             }
 
             _logger.LogInformation($"当前和PLC={this.Name}的连接已经建立");
+            Client?.Disconnect();
             Client = cr.ResultValue;
         }
 

@@ -95,11 +95,13 @@ namespace CalbeTia.Snap7.Options.Tests
             var config = Config(new() { ["P:IpAddr"] = "127.0.0.6" });
             var ctrl = Build(s => s.AddS7PlcOptions(config)).GetRequiredService<S7PlcCtrlFactory>().CreateS7PlcCtrl<TestPlc>("P");
             await ctrl.EnsureConnectedAsync();
+            var old = ctrl.Conn;
             first.Dispose();
             config["P:IpAddr"] = "127.0.0.7";
             config.Reload();
             await ctrl.EnsureConnectedAsync(true);
             Assert.True(ctrl.Conn.Connected());
+            Assert.False(old.Connected());
         }
 
         [Fact]
