@@ -15,7 +15,7 @@ namespace CalbeTia.Snap7.Options
 
         public TCtrl CreateS7PlcCtrl<TCtrl>(string plcName) where TCtrl : S7PlcCtrl
         {
-            return ActivatorUtilities.CreateInstance<TCtrl>(_sp, (object)plcName);
+            return ActivatorUtilities.CreateInstance<TCtrl>(_sp, plcName);
         }
     }
 

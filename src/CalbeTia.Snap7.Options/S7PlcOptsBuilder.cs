@@ -29,8 +29,7 @@ namespace CalbeTia.Snap7.Options
         /// <exception cref="Exception"></exception>
         public S7PlcOptsBuilder AddPlcItem(string name, S7PlcOptItem item)
         {
-            var b = _maps.TryAdd(name, item);
-            if (!b)
+            if (!_maps.TryAdd(name, item))
             {
                 throw new Exception("添加" + name + "失败！");
             }
